@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security;
 using System.ComponentModel;
 using IXVEVO.Libraries.Cva;
 using IXVEVO.Libraries.TextLog;
@@ -516,7 +517,7 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                                         sw.WriteLine(String.Format(",,Status,SoftPaq #,Name,Version,Type"));
                                         foreach (BuildRecord br in m_listCandidateSoftPaqs)
                                         {
-                                            sw.WriteLine(String.Format(",,Candidate,{0:s},{1:s},'{2:s},{3:s}", br.SoftPaqID, ConvertToCSVField(br.Name), ConvertToCSVField(br.Version), ConvertToCSVField(br.Category), ConvertToCSVField(br.Type)));
+                                            sw.WriteLine(String.Format(",,Candidate,{0:s},{1:s},'{2:s},{4:s}", br.SoftPaqID, ConvertToCSVField(br.Name), ConvertToCSVField(br.Version), ConvertToCSVField(br.Category), ConvertToCSVField(br.Type)));
                                         }
                                         sw.WriteLine(String.Format(""));
                                     }
@@ -527,7 +528,7 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                                         sw.WriteLine(String.Format(",,Status,SoftPaq #,Name,Version,Type"));
                                         foreach (BuildRecord br in m_listRejectedSoftPaqs)
                                         {
-                                            sw.WriteLine(String.Format(",,Rejected,{0:s},{1:s},'{2:s},{3:s}", br.SoftPaqID, ConvertToCSVField(br.Name), ConvertToCSVField(br.Version), ConvertToCSVField(br.Category), ConvertToCSVField(br.Type)));
+                                            sw.WriteLine(String.Format(",,Rejected,{0:s},{1:s},'{2:s},{4:s}", br.SoftPaqID, ConvertToCSVField(br.Name), ConvertToCSVField(br.Version), ConvertToCSVField(br.Category), ConvertToCSVField(br.Type)));
                                         }
                                         sw.WriteLine(String.Format(""));
                                     }
@@ -688,9 +689,9 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                                     sw.WriteLine(String.Format("{0:s}<HPDriverPack schemaVersion=\"1.0\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:noNamespaceSchemaLocation=\"{1:s}\">",
                                         PadLeft(0), constManifestXsdFilename));
                                     sw.WriteLine(String.Format("{0:s}<Info>", PadLeft(2)));
-                                    sw.WriteLine(String.Format("{0:s}<DriverPackTitle>{1:s}</DriverPackTitle>", PadLeft(4), Name));
+                                    sw.WriteLine(String.Format("{0:s}<DriverPackTitle>{1:s}</DriverPackTitle>", PadLeft(4), SecurityElement.Escape(Name)));
                                     sw.WriteLine(String.Format("{0:s}<CreatedTime>{1:s}</CreatedTime>", PadLeft(4), System.DateTime.Now.ToUniversalTime()));
-                                    sw.WriteLine(String.Format("{0:s}<Author>{1:s}</Author>", PadLeft(4), Author));
+                                    sw.WriteLine(String.Format("{0:s}<Author>{1:s}</Author>", PadLeft(4), SecurityElement.Escape(Author)));
                                     sw.WriteLine(String.Format("{0:s}<GeneratedBy>", PadLeft(4)));
                                     sw.WriteLine(String.Format("{0:s}<Tool>{1:s}</Tool>", PadLeft(6), constApplicationName));
                                     string strVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
@@ -711,15 +712,15 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                                             }
                                             strCurrentSoftPaqID = br.SoftPaqID;
                                             sw.WriteLine(String.Format("{0:s}<SoftPaq>", PadLeft(4)));
-                                            sw.WriteLine(String.Format("{0:s}<SoftPaqNumber>{1:s}</SoftPaqNumber>", PadLeft(6), br.SoftPaqID));
-                                            sw.WriteLine(String.Format("{0:s}<SoftPaqTitle>{1:s}</SoftPaqTitle>", PadLeft(6), br.Name));
-                                            sw.WriteLine(String.Format("{0:s}<Version>{1:s}</Version>", PadLeft(6), br.Version));
+                                            sw.WriteLine(String.Format("{0:s}<SoftPaqNumber>{1:s}</SoftPaqNumber>", PadLeft(6), SecurityElement.Escape(br.SoftPaqID)));
+                                            sw.WriteLine(String.Format("{0:s}<SoftPaqTitle>{1:s}</SoftPaqTitle>", PadLeft(6), SecurityElement.Escape(br.Name)));
+                                            sw.WriteLine(String.Format("{0:s}<Version>{1:s}</Version>", PadLeft(6), SecurityElement.Escape(br.Version)));
                                             sw.WriteLine(String.Format("{0:s}<IncludedDir>", PadLeft(6)));
-                                            sw.WriteLine(String.Format("{0:s}<Dir>{1:s}</Dir>", PadLeft(8), br.DpbDirectory));
+                                            sw.WriteLine(String.Format("{0:s}<Dir>{1:s}</Dir>", PadLeft(8), SecurityElement.Escape(br.DpbDirectory)));
                                         }
                                         else
                                         {
-                                            sw.WriteLine(String.Format("{0:s}<Dir>{1:s}</Dir>", PadLeft(8), br.DpbDirectory));
+                                            sw.WriteLine(String.Format("{0:s}<Dir>{1:s}</Dir>", PadLeft(8), SecurityElement.Escape(br.DpbDirectory)));
                                         }
                                     }
                                     if (!String.IsNullOrEmpty(strCurrentSoftPaqID))
@@ -1422,9 +1423,10 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                     if (File.Exists(strExpectedDpbFile))
                     {
                         CvaFile cfDpb = new CvaFile(m_Log, strExpectedDpbFile);
-                        arrayDpbPaths = GetDpbPaths(cfDpb);
-                        if ((arrayDpbPaths != null) && (arrayDpbPaths.Length > 0))
+                        string[] arrayDpbFilePaths = GetDpbPaths(cfDpb);
+                        if ((arrayDpbFilePaths != null) && (arrayDpbFilePaths.Length > 0))
                         {
+                            arrayDpbPaths = arrayDpbFilePaths;
                             m_Log.LogStatus(String.Format("DPB Paths were found in DPB file [{0:s}]", cfDpb.Filename));
                         }
                     }
@@ -2462,7 +2464,7 @@ namespace IXVEVO.Libraries.DriverPackBuilder
             // Quote only if there is a comma in the text
             if (strResult.IndexOf(",") >= 0)
             {
-                strResult = String.Format("\"{0:s}\"", strResult);
+                strResult = String.Format("\"{0:s}\"", strResult.Replace("\"", "\"\""));
             }
 
             return strResult;
@@ -2603,7 +2605,7 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                 foreach (BuildRecord br in m_listCandidateSoftPaqs)
                 {
                     strValues += String.Format("{0:s}, {1:s}, {2:s}, {3:s}, {4:s}, {5:s}, {6:s}\n",
-                        br.Name, br.Version, br.Category, br.Type, br.SoftPaqID, br.CvaFilename, br.DpbCompliant);
+                        br.Name, br.Version, br.Category, br.Type, br.DpbCompliant, br.SoftPaqID, br.CvaFilename);
                 }
                 m_Log.LogStatus(String.Format("** START ** Candidate SoftPaqs for Driver Pack\n{0:s}\n{1:s}", strColumns, strValues));
                 m_Log.LogStatus(String.Format("**  END  ** Candidate SoftPaqs for Driver Pack"));
@@ -2612,7 +2614,7 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                 foreach (BuildRecord br in m_listRejectedSoftPaqs)
                 {
                     strValues += String.Format("{0:s}, {1:s}, {2:s}, {3:s}, {4:s}, {5:s}, {6:s}\n",
-                        br.Name, br.Version, br.Category, br.Type, br.SoftPaqID, br.CvaFilename, br.DpbCompliant);
+                        br.Name, br.Version, br.Category, br.Type, br.DpbCompliant, br.SoftPaqID, br.CvaFilename);
                 }
                 m_Log.LogStatus(String.Format("** START ** Rejected SoftPaqs\n{0:s}\n{1:s}", strColumns, strValues));
                 m_Log.LogStatus(String.Format("**  END  ** Rejected SoftPaqs"));

@@ -33,6 +33,8 @@ namespace IXVEVO.Libraries.DriverPackBuilder.Tests
             using (PackFolder pf = new PackFolder(DpbClass.eOsBitness.wt64))
             {
                 pf.WriteCompliantSoftPaq("sp100", "Audio Driver");
+                // A .dpb file without paths leaves the CVA's paths in force
+                pf.WriteFile(Path.Combine("sp100", "sp100.dpb"), "[General]", "VendorName=Realtek");
                 pf.WriteFile(Path.Combine("sp300", "x64", "util.inf"), "[Version]");
                 pf.WriteCva("sp300", "[Software Title]", "US=Utility", "[WT64_INFPath]", "Path1=x64");
 
@@ -42,6 +44,10 @@ namespace IXVEVO.Libraries.DriverPackBuilder.Tests
                 Assert.Equal(new string[] { "sp100" }, pf.Dpb.ListCandidateSoftPaqs.Select(br => br.SoftPaqID));
                 Assert.Equal("Yes", pf.Dpb.ListCandidateSoftPaqs[0].DpbCompliant);
                 Assert.Equal(new string[] { "sp300" }, pf.Dpb.ListRejectedSoftPaqs.Select(br => br.SoftPaqID));
+
+                pf.Dpb.LogAnalyzeSummary();
+                pf.Log.LogClose();
+                Assert.Contains("Audio Driver, 1.0, Driver - Audio, Driver, Yes, sp100, ", File.ReadAllText(pf.Log.LogFilename));
             }
         }
 
@@ -181,10 +187,10 @@ namespace IXVEVO.Libraries.DriverPackBuilder.Tests
         {
             using (PackFolder pf = new PackFolder(DpbClass.eOsBitness.wt64))
             {
-                pf.WriteCompliantSoftPaq("sp100", "Audio Driver, Realtek");
+                pf.WriteCompliantSoftPaq("sp100", "Audio Driver \"HD\", Realtek");
                 pf.WriteCva("sp300", "[Software Title]", "US=Utility");
                 Assert.Null(pf.Run(pf.Dpb.backgroundWorker_Analyze, null));
-                pf.Dpb.ListSuccessfulDirectories.Add(Summary("Success", "sp100", "Audio Driver, Realtek", "audio"));
+                pf.Dpb.ListSuccessfulDirectories.Add(Summary("Success", "sp100", "Audio Driver \"HD\", Realtek", "audio"));
                 pf.Dpb.ListFailedDirectories.Add(Summary("Failed", "sp400", "Video", ""));
                 Directory.CreateDirectory(pf.Dpb.Level2);
 
@@ -194,9 +200,9 @@ namespace IXVEVO.Libraries.DriverPackBuilder.Tests
                 Assert.Contains("Driver Pack Name:,Test Pack\n", strCsv);
                 Assert.Contains("OS-Bitness: [Windows 10 64-bit]\n", strCsv);
                 Assert.Contains("SoftPaq Candidates for Driver Pack:,1\n", strCsv);
-                Assert.Contains(",,Candidate,sp100,\"Audio Driver, Realtek\",'1.0,", strCsv);
-                Assert.Contains(",,Rejected,sp300,Utility,',", strCsv);
-                Assert.Contains(",,Success,sp100,\"Audio Driver, Realtek\",'1.0,audio\n", strCsv);
+                Assert.Contains(",,Candidate,sp100,\"Audio Driver \"\"HD\"\", Realtek\",'1.0,Driver\n", strCsv);
+                Assert.Contains(",,Rejected,sp300,Utility,',\n", strCsv);
+                Assert.Contains(",,Success,sp100,\"Audio Driver \"\"HD\"\", Realtek\",'1.0,audio\n", strCsv);
                 Assert.Contains(",,Failed,sp400,Video,'1.0,\n", strCsv);
                 Assert.Contains("At least one SoftPaq failed.", strCsv);
             }
@@ -207,8 +213,9 @@ namespace IXVEVO.Libraries.DriverPackBuilder.Tests
         {
             using (PackFolder pf = new PackFolder(DpbClass.eOsBitness.wt64))
             {
-                pf.Dpb.ListSuccessfulDirectories.Add(Summary("Success", "sp100", "Audio", "audio/WT64"));
-                pf.Dpb.ListSuccessfulDirectories.Add(Summary("Success", "sp100", "Audio", "audio/Common"));
+                pf.Dpb.Name = "Drivers & Tools";
+                pf.Dpb.ListSuccessfulDirectories.Add(Summary("Success", "sp100", "Audio <HD>", "audio/WT64"));
+                pf.Dpb.ListSuccessfulDirectories.Add(Summary("Success", "sp100", "Audio <HD>", "audio/Common"));
                 pf.Dpb.ListSuccessfulDirectories.Add(Summary("Success", "sp200", "Chipset", "chipset/Drivers"));
                 Directory.CreateDirectory(pf.Dpb.Level2);
 
@@ -226,8 +233,9 @@ namespace IXVEVO.Libraries.DriverPackBuilder.Tests
                 XmlNodeList listSoftPaqs = doc.SelectNodes("/HPDriverPack/IncludedSoftPaq/SoftPaq");
                 Assert.Equal(2, listSoftPaqs.Count);
                 Assert.Equal("sp100", listSoftPaqs[0].SelectSingleNode("SoftPaqNumber").InnerText);
+                Assert.Equal("Audio <HD>", listSoftPaqs[0].SelectSingleNode("SoftPaqTitle").InnerText);
                 Assert.Equal(new string[] { "audio/WT64", "audio/Common" }, listSoftPaqs[0].SelectNodes("IncludedDir/Dir").Cast<XmlNode>().Select(n => n.InnerText));
-                Assert.Equal("Test Pack", doc.SelectSingleNode("/HPDriverPack/Info/DriverPackTitle").InnerText);
+                Assert.Equal("Drivers & Tools", doc.SelectSingleNode("/HPDriverPack/Info/DriverPackTitle").InnerText);
             }
         }
 
