@@ -538,10 +538,10 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                                     {
                                         sw.WriteLine(String.Format("SoftPaqs/DPB directories in Driver Pack:,{0:d}", m_listSuccessfulDirectories.Count));
                                         sw.WriteLine(String.Format(",,Status,SoftPaq #,Name,Version,Directory Path"));
-                                        foreach (SummaryRecord br in m_listSuccessfulDirectories)
+                                        foreach (SummaryRecord sr in m_listSuccessfulDirectories)
                                         {
-                                            sw.WriteLine(String.Format(",,{0:s},{1:s},{2:s},'{3:s},{4:s}", br.Status, br.SoftPaqID, ConvertToCSVField(br.Name), ConvertToCSVField(br.Version), ConvertToCSVField(br.DpbDirectory)));
-                                            if (br.Status.ToLower() == "failed")
+                                            sw.WriteLine(String.Format(",,{0:s},{1:s},{2:s},'{3:s},{4:s}", sr.Status, sr.SoftPaqID, ConvertToCSVField(sr.Name), ConvertToCSVField(sr.Version), ConvertToCSVField(sr.DpbDirectory)));
+                                            if (sr.Status.ToLower() == "failed")
                                             {
                                                 bFailedSoftPaqsEncountered = true;
                                             }
@@ -553,10 +553,10 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                                     {
                                         sw.WriteLine(String.Format("SoftPaqs/DPB directories not in Driver Pack:,{0:d}", m_listFailedDirectories.Count));
                                         sw.WriteLine(String.Format(",,Status,SoftPaq #,Name,Version,Directory Path"));
-                                        foreach (SummaryRecord br in m_listFailedDirectories)
+                                        foreach (SummaryRecord sr in m_listFailedDirectories)
                                         {
-                                            sw.WriteLine(String.Format(",,{0:s},{1:s},{2:s},'{3:s},{4:s}", br.Status, br.SoftPaqID, ConvertToCSVField(br.Name), ConvertToCSVField(br.Version), ConvertToCSVField(br.DpbDirectory)));
-                                            if (br.Status.ToLower() == "failed")
+                                            sw.WriteLine(String.Format(",,{0:s},{1:s},{2:s},'{3:s},{4:s}", sr.Status, sr.SoftPaqID, ConvertToCSVField(sr.Name), ConvertToCSVField(sr.Version), ConvertToCSVField(sr.DpbDirectory)));
+                                            if (sr.Status.ToLower() == "failed")
                                             {
                                                 bFailedSoftPaqsEncountered = true;
                                             }
@@ -676,14 +676,14 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                 {
                     if (Directory.Exists(strDir))
                     {
-                        string strManifestXsdFilename = Path.Combine(strDir, constManifestXmlFilename);
-                        if (!String.IsNullOrEmpty(strManifestXsdFilename))
+                        string strManifestXmlFilename = Path.Combine(strDir, constManifestXmlFilename);
+                        if (!String.IsNullOrEmpty(strManifestXmlFilename))
                         {
-                            if (!File.Exists(strManifestXsdFilename))
+                            if (!File.Exists(strManifestXmlFilename))
                             {
                                 try
                                 {
-                                    sw = File.CreateText(strManifestXsdFilename);
+                                    sw = File.CreateText(strManifestXmlFilename);
 
                                     sw.WriteLine(String.Format("{0:s}<?xml version=\"1.0\" encoding=\"utf-8\"?>", PadLeft(0)));
                                     sw.WriteLine(String.Format("{0:s}<HPDriverPack schemaVersion=\"1.0\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:noNamespaceSchemaLocation=\"{1:s}\">",
@@ -701,26 +701,26 @@ namespace IXVEVO.Libraries.DriverPackBuilder
 
                                     sw.WriteLine(String.Format("{0:s}<IncludedSoftPaq>", PadLeft(2)));
                                     string strCurrentSoftPaqID = "";
-                                    foreach (SummaryRecord br in m_listSuccessfulDirectories)
+                                    foreach (SummaryRecord sr in m_listSuccessfulDirectories)
                                     {
-                                        if (strCurrentSoftPaqID != br.SoftPaqID)
+                                        if (strCurrentSoftPaqID != sr.SoftPaqID)
                                         {
                                             if (!String.IsNullOrEmpty(strCurrentSoftPaqID))
                                             {
                                                 sw.WriteLine(String.Format("{0:s}</IncludedDir>", PadLeft(6)));
                                                 sw.WriteLine(String.Format("{0:s}</SoftPaq>", PadLeft(4)));
                                             }
-                                            strCurrentSoftPaqID = br.SoftPaqID;
+                                            strCurrentSoftPaqID = sr.SoftPaqID;
                                             sw.WriteLine(String.Format("{0:s}<SoftPaq>", PadLeft(4)));
-                                            sw.WriteLine(String.Format("{0:s}<SoftPaqNumber>{1:s}</SoftPaqNumber>", PadLeft(6), SecurityElement.Escape(br.SoftPaqID)));
-                                            sw.WriteLine(String.Format("{0:s}<SoftPaqTitle>{1:s}</SoftPaqTitle>", PadLeft(6), SecurityElement.Escape(br.Name)));
-                                            sw.WriteLine(String.Format("{0:s}<Version>{1:s}</Version>", PadLeft(6), SecurityElement.Escape(br.Version)));
+                                            sw.WriteLine(String.Format("{0:s}<SoftPaqNumber>{1:s}</SoftPaqNumber>", PadLeft(6), SecurityElement.Escape(sr.SoftPaqID)));
+                                            sw.WriteLine(String.Format("{0:s}<SoftPaqTitle>{1:s}</SoftPaqTitle>", PadLeft(6), SecurityElement.Escape(sr.Name)));
+                                            sw.WriteLine(String.Format("{0:s}<Version>{1:s}</Version>", PadLeft(6), SecurityElement.Escape(sr.Version)));
                                             sw.WriteLine(String.Format("{0:s}<IncludedDir>", PadLeft(6)));
-                                            sw.WriteLine(String.Format("{0:s}<Dir>{1:s}</Dir>", PadLeft(8), SecurityElement.Escape(br.DpbDirectory)));
+                                            sw.WriteLine(String.Format("{0:s}<Dir>{1:s}</Dir>", PadLeft(8), SecurityElement.Escape(sr.DpbDirectory)));
                                         }
                                         else
                                         {
-                                            sw.WriteLine(String.Format("{0:s}<Dir>{1:s}</Dir>", PadLeft(8), SecurityElement.Escape(br.DpbDirectory)));
+                                            sw.WriteLine(String.Format("{0:s}<Dir>{1:s}</Dir>", PadLeft(8), SecurityElement.Escape(sr.DpbDirectory)));
                                         }
                                     }
                                     if (!String.IsNullOrEmpty(strCurrentSoftPaqID))
@@ -748,7 +748,7 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                             }
                             else
                             {
-                                m_Log.LogError(String.Format("Manifest file [{0:s}] already exists", strManifestXsdFilename));
+                                m_Log.LogError(String.Format("Manifest file [{0:s}] already exists", strManifestXmlFilename));
                             }
                         }
                         else
@@ -951,11 +951,11 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                             if (Directory.Exists(strOutputDir))
                             {
                                 m_Log.LogStatus(String.Format("Analyzing directory: [{0:s}]", strInputDir));
-                                string[] arrayDirs = Directory.GetFiles(strInputDir, "*.cva", SearchOption.AllDirectories);
-                                if (arrayDirs.Length > 0)
+                                string[] arrayCvaFilenames = Directory.GetFiles(strInputDir, "*.cva", SearchOption.AllDirectories);
+                                if (arrayCvaFilenames.Length > 0)
                                 {
-                                    m_Log.LogStatus(String.Format("Number of CVA files found: [{0:d}]", arrayDirs.Length));
-                                    foreach (string strFoundCvaFilename in arrayDirs)
+                                    m_Log.LogStatus(String.Format("Number of CVA files found: [{0:d}]", arrayCvaFilenames.Length));
+                                    foreach (string strFoundCvaFilename in arrayCvaFilenames)
                                     {
                                         if (!m_bAnalyzeCancel)
                                         {
@@ -1374,7 +1374,7 @@ namespace IXVEVO.Libraries.DriverPackBuilder
             string strRoutineName = "IsSoftPaqDpbCompliantFromCvaOrDpbFile()";
             m_Log.LogRoutineIn(strRoutineName);
 
-            bool bDpbComliant = false;
+            bool bDpbCompliant = false;
 
             try
             {
@@ -1383,7 +1383,7 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                 if ((arrayDpbPaths != null) && (arrayDpbPaths.Length > 0))
                 {
                     m_Log.LogStatus(String.Format("SoftPaq [{0:s}] DPB-compliant", cf.Key_SoftwareTitle_US));
-                    bDpbComliant = true;
+                    bDpbCompliant = true;
                 }
                 else
                 {
@@ -1397,7 +1397,7 @@ namespace IXVEVO.Libraries.DriverPackBuilder
 
             m_Log.LogRoutineOut(strRoutineName);
 
-            return bDpbComliant;
+            return bDpbCompliant;
         }
 
         private string[] GetDpbPathsFromCvaOrDpbFile(CvaFile cf)
@@ -1724,15 +1724,14 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                 //
                 // Now Create all of the directories to match the source directory
                 //
-                string[] strDirectories = Directory.GetDirectories(strSourceDirectory, "*.*", System.IO.SearchOption.TopDirectoryOnly);
-                foreach (string strSourceDirectoryPath in strDirectories)
+                string[] arrayDirectories = Directory.GetDirectories(strSourceDirectory, "*.*", System.IO.SearchOption.TopDirectoryOnly);
+                foreach (string strNewSourceDirectory in arrayDirectories)
                 {
                     if (m_bBuildCancel)
                     {
                         break;
                     }
-                    string strNewSourceDirectory = strSourceDirectoryPath;
-                    string strSourceDirectoryName = Path.GetFileName(strSourceDirectoryPath);
+                    string strSourceDirectoryName = Path.GetFileName(strNewSourceDirectory);
                     string strNewTargetDirectory = Path.Combine(strTargetDirectory, strSourceDirectoryName);
 
                     try
@@ -1761,21 +1760,20 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                 //
                 if (bResult)
                 {
-                    string[] strFiles = Directory.GetFiles(strSourceDirectory, "*.*", System.IO.SearchOption.TopDirectoryOnly);
-                    foreach (string sourceFilePath in strFiles)
+                    string[] arrayFiles = Directory.GetFiles(strSourceDirectory, "*.*", System.IO.SearchOption.TopDirectoryOnly);
+                    foreach (string strNewSourceFilePath in arrayFiles)
                     {
                         if (m_bBuildCancel)
                         {
                             break;
                         }
-                        string strNewSourceFilePath = sourceFilePath;
                         if (!FileExtensionsIsInList(strNewSourceFilePath))
                         {
                             m_Log.LogWarning(String.Format("Source File [{0:s}] not copied because extension is not in list.", strNewSourceFilePath));
                         }
                         else
                         {
-                            string strSourceFilename = Path.GetFileName(sourceFilePath);
+                            string strSourceFilename = Path.GetFileName(strNewSourceFilePath);
                             string strNewTargetFilePath = Path.Combine(strTargetDirectory, strSourceFilename);
 
                             try
@@ -1820,11 +1818,11 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                 {
                     if (m_arrayExtensions[0] != "*")
                     {
-                        string strFileExtensionUpper = Path.GetExtension(strFilename).ToLower();
-                        strFileExtensionUpper = strFileExtensionUpper.Substring(1); // Remove dot
-                        foreach (string strExtensionUpper in m_arrayExtensions)
+                        string strFileExtension = Path.GetExtension(strFilename).ToLower();
+                        strFileExtension = strFileExtension.Substring(1); // Remove dot
+                        foreach (string strExtension in m_arrayExtensions)
                         {
-                            if (strExtensionUpper.ToLower() == strFileExtensionUpper)
+                            if (strExtension.ToLower() == strFileExtension)
                             {
                                 bFound = true;
                                 break;
@@ -1856,13 +1854,13 @@ namespace IXVEVO.Libraries.DriverPackBuilder
             string strRoutineName = "MakeDirectory()";
             m_Log.LogRoutineIn(strRoutineName);
 
-            bool bFailed = false;
+            bool bResult = false;
             try
             {
                 if (Directory.CreateDirectory(strDirectory).Exists)
                 {
                     m_Log.LogStatus(String.Format("Directory [{0:s}] created successfully.", strDirectory));
-                    bFailed = true;
+                    bResult = true;
                 }
                 else
                 {
@@ -1875,7 +1873,7 @@ namespace IXVEVO.Libraries.DriverPackBuilder
             }
 
             m_Log.LogRoutineOut(strRoutineName);
-            return bFailed;
+            return bResult;
         }
 
         private bool ClearDirectory(string strDirectory)
@@ -2137,8 +2135,8 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                                     if (!String.IsNullOrEmpty(strDpbDirectory))
                                     {
                                         m_Log.LogStatus(String.Format("DPB Directory found: [{0:s}]", strDpbDirectory));
-                                        char[] strSeparator = { '\\' };
-                                        string[] arrayNamesFromCva = strDpbDirectory.Split(strSeparator);
+                                        char[] arraySeparator = { '\\' };
+                                        string[] arrayNamesFromCva = strDpbDirectory.Split(arraySeparator);
                                         foreach (string directoryPath in arrayNamesFromCva)
                                         {
                                             strNewDirectory = Path.Combine(strNewDirectory, directoryPath);
@@ -2292,7 +2290,7 @@ namespace IXVEVO.Libraries.DriverPackBuilder
             string strRoutineName = "GetVendorName()";
             m_Log.LogRoutineIn(strRoutineName);
 
-            string strCategoryDirectoryName = "Other";
+            string strVendorDirectoryName = "Other";
             // bias directory to a vendor
             try
             {
@@ -2306,7 +2304,7 @@ namespace IXVEVO.Libraries.DriverPackBuilder
 
                 if (!String.IsNullOrEmpty(strVendorName))
                 {
-                    strCategoryDirectoryName = strVendorName;
+                    strVendorDirectoryName = strVendorName;
                 }
             }
             catch (Exception e)
@@ -2316,7 +2314,7 @@ namespace IXVEVO.Libraries.DriverPackBuilder
 
             m_Log.LogRoutineOut(strRoutineName);
 
-            return strCategoryDirectoryName;
+            return strVendorDirectoryName;
         }
 
         private string GetCategoryDirectory(CvaFile cf)
