@@ -517,7 +517,7 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                                         sw.WriteLine(String.Format(",,Status,SoftPaq #,Name,Version,Type"));
                                         foreach (BuildRecord br in m_listCandidateSoftPaqs)
                                         {
-                                            sw.WriteLine(String.Format(",,Candidate,{0:s},{1:s},'{2:s},{4:s}", br.SoftPaqID, ConvertToCSVField(br.Name), ConvertToCSVField(br.Version), ConvertToCSVField(br.Category), ConvertToCSVField(br.Type)));
+                                            sw.WriteLine(String.Format(",,Candidate,{0:s},{1:s},'{2:s},{3:s}", br.SoftPaqID, ConvertToCSVField(br.Name), ConvertToCSVField(br.Version), ConvertToCSVField(br.Type)));
                                         }
                                         sw.WriteLine(String.Format(""));
                                     }
@@ -528,7 +528,7 @@ namespace IXVEVO.Libraries.DriverPackBuilder
                                         sw.WriteLine(String.Format(",,Status,SoftPaq #,Name,Version,Type"));
                                         foreach (BuildRecord br in m_listRejectedSoftPaqs)
                                         {
-                                            sw.WriteLine(String.Format(",,Rejected,{0:s},{1:s},'{2:s},{4:s}", br.SoftPaqID, ConvertToCSVField(br.Name), ConvertToCSVField(br.Version), ConvertToCSVField(br.Category), ConvertToCSVField(br.Type)));
+                                            sw.WriteLine(String.Format(",,Rejected,{0:s},{1:s},'{2:s},{3:s}", br.SoftPaqID, ConvertToCSVField(br.Name), ConvertToCSVField(br.Version), ConvertToCSVField(br.Type)));
                                         }
                                         sw.WriteLine(String.Format(""));
                                     }
